@@ -152,13 +152,13 @@ public class GR2MeshBounds
     {
 
         Root inRoot = new Root();
-        using (var stream = File.Open(inPath, FileMode.Open)) // Where the input GR2 file would be.
+        using (var stream = File.OpenRead(inPath)) // Where the input GR2 file would be.
         {
             GR2Reader reader = new GR2Reader(stream);
             try
             {
-                // A read failure only prints its message; the Root is still returned and may hold
-                // partial or no meshes.
+                // A read failure prints its message and gives an empty Root, so no mesh of a
+                // partly read file is reported.
                 reader.Read(inRoot);
 
                 inRoot.PostLoad(reader.Tag);
@@ -166,6 +166,7 @@ public class GR2MeshBounds
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                inRoot = new Root();
             }
             stream.Close();
             stream.Dispose();

@@ -23,7 +23,9 @@ public class GR2MeshBoundsTests
     {
         Assert.Equal(Body + Helmet + "max:0,0,0\nmin:0,0,0\ncenter:0,0,0\nradius:0\nid:Empty\n|\nfinished\n",
             Run(() => GR2MeshBounds.Main(new[] { Data("meshes64.gr2") })));
-        Assert.Equal(Helmet + Body + "finished\n", Run(() => GR2MeshBounds.Main(new[] { Data("meshes32.gr2") })));
+        // The file is only read, so another reader holding it open (or a read-only file) is no obstacle.
+        using (File.OpenRead(Data("meshes32.gr2")))
+            Assert.Equal(Helmet + Body + "finished\n", Run(() => GR2MeshBounds.Main(new[] { Data("meshes32.gr2") })));
     }
 
     [Fact]
@@ -39,6 +41,11 @@ public class GR2MeshBoundsTests
         File.WriteAllText("not-a-model.gr2", "plain text");
         Assert.Matches("^.+\nfinished\n$", Run(() => GR2MeshBounds.Main(new[] { "not-a-model.gr2" })));
         Assert.Matches("^.+\nfinished\n$", Run(() => GR2MeshBounds.Main(new[] { Data("compressed64.gr2") })));
+        // A file whose second mesh can't be read ("Position" misspelt) prints no block, not even the first mesh's.
+        var corrupt = File.ReadAllBytes(Data("meshes64.gr2"));
+        corrupt[744] = (byte)'p';
+        File.WriteAllBytes("corrupt.gr2", corrupt);
+        Assert.Matches("^.+\nfinished\n$", Run(() => GR2MeshBounds.Main(new[] { "corrupt.gr2" })));
     }
 
     [Fact]
